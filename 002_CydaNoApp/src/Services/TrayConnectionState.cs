@@ -1,0 +1,12 @@
+namespace CydaNo.App.Services;
+
+/// <summary>
+/// Tray indicator states for the VPN connection.
+/// </summary>
+internal enum TrayConnectionState
+{
+    Off,
+    Connecting,
+    Connected,
+    Error
+}
