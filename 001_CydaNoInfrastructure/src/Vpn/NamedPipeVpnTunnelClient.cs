@@ -64,7 +64,7 @@ public sealed class NamedPipeVpnTunnelClient : IVpnTunnelClient
     }
 
     public Task<TunnelStatus> StopTunnelAsync(
-        TunnelStopOrigin origin = TunnelStopOrigin.User,
+        TunnelStopOrigin origin = TunnelStopOrigin.Client,
         CancellationToken cancellationToken = default)
         => SendAsync("StopTunnel", null, null, cancellationToken, origin);
 
@@ -115,7 +115,7 @@ public sealed class NamedPipeVpnTunnelClient : IVpnTunnelClient
                 TokenImpersonationLevel.Identification);
 
             await pipe.ConnectAsync(linked.Token).ConfigureAwait(false);
-            stage = TunnelIpcMarker.ConnectCompleted;
+            stage = TunnelIpcMarker.Connected;
             _journal.Write(stage);
             await pipe.WriteAsync(frame, linked.Token).ConfigureAwait(false);
             await pipe.FlushAsync(linked.Token).ConfigureAwait(false);
@@ -127,7 +127,7 @@ public sealed class NamedPipeVpnTunnelClient : IVpnTunnelClient
             // Responses are framed as a 4-byte length header followed by that many payload bytes.
             var payload = new byte[TunnelIpcProtocol.ReadFrameLength(header)];
             await ReadExactlyAsync(pipe, payload, linked.Token).ConfigureAwait(false);
-            stage = TunnelIpcMarker.ResponseRead;
+            stage = TunnelIpcMarker.ResponseReceived;
             _journal.Write(stage);
             var response = TunnelIpcProtocol.DeserializeResponse(payload);
             // A response carrying another request's id is rejected as invalid data.
@@ -168,7 +168,7 @@ public sealed class NamedPipeVpnTunnelClient : IVpnTunnelClient
         {
             WriteFailure(stage, exception);
             throw new VpnConnectionException(
-                VpnConnectionFailureCode.TimedOut,
+                VpnConnectionFailureCode.Timeout,
                 true,
                 exception);
         }
@@ -184,7 +184,7 @@ public sealed class NamedPipeVpnTunnelClient : IVpnTunnelClient
             // or validation.
             WriteFailure(stage, exception);
             throw new VpnConnectionException(
-                VpnConnectionFailureCode.Unknown,
+                VpnConnectionFailureCode.ServiceUnavailable,
                 true,
                 exception);
         }

@@ -253,9 +253,10 @@ public sealed class AuthenticationCoordinator : IDisposable
             or AuthenticationStatus.Denied
             or AuthenticationStatus.Expired
             or AuthenticationStatus.Cancelled
-            or AuthenticationStatus.Locked
-            or AuthenticationStatus.Disabled
-            or AuthenticationStatus.LimitReached;
+            or AuthenticationStatus.Failed
+            or AuthenticationStatus.Rejected
+            or AuthenticationStatus.DeviceLimitReached
+            or AuthenticationStatus.DeviceRegisteredToAnotherAccount;
 
     private static bool IsTransientPollFailure(CydaNoDataException exception)
         => exception.Kind is CydaNoDataFailureKind.Network or CydaNoDataFailureKind.Timeout

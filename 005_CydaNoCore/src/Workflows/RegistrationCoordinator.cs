@@ -70,7 +70,7 @@ public sealed class RegistrationCoordinator : IDisposable
         // Prefers the email echoed by the service and falls back to the entered text when the echo
         // is blank.
         _email = string.IsNullOrWhiteSpace(check.Email) ? email : check.Email;
-        return new RegistrationEntryResult(check.AccountExists ? RegistrationEntryDecision.PlanSelectionAllowed : RegistrationEntryDecision.AccountNotFound);
+        return new RegistrationEntryResult(check.AccountExists ? RegistrationEntryDecision.ExistingAccount : RegistrationEntryDecision.NewRegistration);
     }
 
     /// <summary>
@@ -166,7 +166,7 @@ public sealed class RegistrationCoordinator : IDisposable
             }
             // Stops once status reaches an approval or completion state. Every other status keeps
             // polling.
-            if (state.Status is RegistrationStatus.ApprovalRequired or RegistrationStatus.ApprovalPending or RegistrationStatus.Completed)
+            if (state.Status is RegistrationStatus.ManualReview or RegistrationStatus.Provisioning or RegistrationStatus.Completed)
                 return new RegistrationPollResult(state, false);
             TimeSpan delay = Backoff(attempt++);
             // Stops rather than sleeping past the deadline, so the loop never waits through a

@@ -6,58 +6,14 @@ namespace CydaNo.Infrastructure.Api.Dtos;
 /// Only root types are listed on the serializer context. The nested item records are reached
 /// through these lists, so a new top-level DTO must be added there too.
 /// </summary>
-public sealed record ProductCatalogResponseDto(
-    string Brand,
-    string BaseUrl,
-    List<ProductCatalogItemDto> Products);
-
-public sealed record ProductCatalogItemDto(
-    string ProductId,
-    string Name,
-    string Type,
-    string BillingUnit,
-    decimal Price,
-    string Currency,
-    string Description);
-
-public sealed record LocationCatalogResponseDto(
-    string Brand,
-    string BaseUrl,
-    string DefaultProductId,
-    List<LocationCatalogItemDto> Locations);
-
-/// <summary>
-/// PriceGb is an int, so a fractional price in the payload fails to deserialize.
-/// </summary>
-public sealed record LocationCatalogItemDto(
-    string Code,
-    string Label,
-    string Region,
-    string ProductId,
-    int PriceGb,
-    bool Available);
-
-public sealed record RegistrationCheckRequestDto(
-    string Email);
-
-public sealed record RegistrationCheckResponseDto(
-    bool Ok,
-    bool Exists,
-    string Status,
-    string RecommendedFlow);
-
 public sealed record RegistrationPrepareRequestDto(
-    string Email,
-    string ProductId);
-
-public sealed record RegistrationCheckoutRequestDto(
-    string CheckoutSessionId);
+    [property: JsonPropertyName("email")] string Email,
+    [property: JsonPropertyName("product_id")] string ProductId);
 
 /// <summary>
-/// This record alone carries explicit snake_case names. The source-generated context sets no naming
-/// policy and matches case-sensitively, so every other record here reads and writes its exact
-/// PascalCase property names. Removing these attributes would leave every field of this response
-/// unmatched.
+/// These records carry explicit snake_case names. The source-generated context sets no naming
+/// policy and matches case-sensitively, so removing these attributes would leave every field of
+/// this response unmatched.
 /// </summary>
 public sealed record RegistrationStateResponseDto(
     [property: JsonPropertyName("ok")] bool Ok,
@@ -76,71 +32,20 @@ public sealed record RegistrationStateResponseDto(
     [property: JsonPropertyName("auth_start_path")] string? AuthStartPath);
 
 public sealed record AuthenticationStartRequestDto(
-    string? Email,
-    string? ProductId);
+    [property: JsonPropertyName("email")] string? Email,
+    [property: JsonPropertyName("device_id")] string? DeviceId,
+    [property: JsonPropertyName("platform")] string? Platform,
+    [property: JsonPropertyName("device_name")] string? DeviceName,
+    [property: JsonPropertyName("app_version")] string? AppVersion,
+    [property: JsonPropertyName("review_access_code")] string? ReviewAccessCode);
 
+/// <summary>
+/// ExpiresIn is in seconds from the time the challenge was created.
+/// </summary>
 public sealed record AuthenticationStartResponseDto(
-    bool Ok,
-    string AuthenticationId,
-    string BrowserUrl,
-    string Status,
-    long CreatedAt,
-    long ExpiresAt);
-
-public sealed record AuthenticationPollRequestDto(
-    string AuthenticationId);
-
-/// <summary>
-/// ApprovedAt and ConsumedAt read as 0 until the server sends them.
-/// </summary>
-public sealed record AuthenticationPollResponseDto(
-    bool Ok,
-    string AuthenticationId,
-    string Status,
-    long CreatedAt,
-    long ExpiresAt,
-    long ApprovedAt,
-    long ConsumedAt);
-
-public sealed record TokenRefreshRequestDto(
-    string RefreshToken);
-
-/// <summary>
-/// The tokens are nullable, so callers check Ok and null before storing either token.
-/// </summary>
-public sealed record TokenResponseDto(
-    bool Ok,
-    string? AccessToken,
-    string? RefreshToken,
-    string? TokenType,
-    long ExpiresAt);
-
-public sealed record CurrentSessionResponseDto(
-    bool Authenticated,
-    string? Email,
-    string? Phone,
-    bool Onboarded,
-    bool HasActiveVpn,
-    string? ProductId);
-
-public sealed record ActivityResponseDto(
-    bool Ok,
-    string Email,
-    string ProductId,
-    long CreatedAt,
-    long ExpiresAt,
-    long LastSeenAt,
-    string? Country,
-    string Platform,
-    string AppVersion);
-
-public sealed record AccountPortalLinkResponseDto(
-    bool Ok,
-    string Url);
-
-public sealed record MobileVpnLiveResponseDto(
-    bool Ok,
-    string Email,
-    int Online,
-    string? Location,
-    long LastSeenAt);
+    [property: JsonPropertyName("ok")] bool Ok,
+    [property: JsonPropertyName("challenge_id")] string? ChallengeId,
+    [property: JsonPropertyName("poll_token")] string? PollToken,
+    [property: JsonPropertyName("status")] string? Status,
+    [property: JsonPropertyName("expires_in")] long ExpiresIn,
+    [property: JsonPropertyName("message")] string? Message);
