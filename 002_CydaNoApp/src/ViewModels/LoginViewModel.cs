@@ -43,12 +43,12 @@ public sealed class LoginViewModel : ObservableObject
     public LoginMode Mode { get; }
 
     public string Title =>
-        Mode == LoginMode.Create
+        Mode == LoginMode.Registration
             ? "Create your CydaNo account"
             : "Welcome back";
 
     public string Description =>
-        Mode == LoginMode.Create
+        Mode == LoginMode.Registration
             ? "Enter your email to start setting up secure access."
             : "Enter the email associated with your CydaNo account.";
 
@@ -150,7 +150,7 @@ public sealed class LoginViewModel : ObservableObject
                     "Check your internet connection and try again.",
                 CydaNoDataFailureKind.Timeout =>
                     "The request took too long. Please try again.",
-                CydaNoDataFailureKind.MalformedResponse =>
+                CydaNoDataFailureKind.InvalidResponse =>
                     "The server response could not be verified safely.",
                 _ =>
                     "CydaNo is temporarily unavailable. Please try again."

@@ -138,10 +138,10 @@ public sealed class NetworkInfoViewModel : ObservableObject
                 CydaNoDataFailureKind.Timeout =>
                     "The CydaNo network took too long to load. " +
                     "Please try again.",
-                CydaNoDataFailureKind.AuthenticationRequired =>
+                CydaNoDataFailureKind.Http when exception.HttpStatusCode == 401 =>
                     "The CydaNo network is temporarily unavailable. " +
                     "Please try again.",
-                CydaNoDataFailureKind.MalformedResponse =>
+                CydaNoDataFailureKind.InvalidResponse =>
                     "The CydaNo network could not be read safely. " +
                     "Please try again.",
                 _ => "The CydaNo network could not be loaded. Please try again."

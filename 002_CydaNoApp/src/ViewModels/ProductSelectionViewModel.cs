@@ -246,9 +246,9 @@ public sealed class ProductSelectionViewModel : ObservableObject
                     "Check your internet connection and try again.",
                 CydaNoDataFailureKind.Timeout =>
                     "The product catalog took too long to load. Please try again.",
-                CydaNoDataFailureKind.AuthenticationRequired =>
+                CydaNoDataFailureKind.Http when exception.HttpStatusCode == 401 =>
                     "The product catalog is temporarily unavailable. Please try again.",
-                CydaNoDataFailureKind.MalformedResponse =>
+                CydaNoDataFailureKind.InvalidResponse =>
                     "The product catalog could not be read safely. Please try again.",
                 _ => "The product catalog could not be loaded. Please try again."
             };

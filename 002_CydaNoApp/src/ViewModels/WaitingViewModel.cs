@@ -165,12 +165,12 @@ public sealed class WaitingViewModel : ObservableObject
         }
         catch (CydaNoDataException exception)
         {
-            string message = exception.Kind == CydaNoDataFailureKind.NetworkUnavailable
+            string message = exception.Kind == CydaNoDataFailureKind.Network
                 ? "Check your internet connection and try again."
                 : "Confirmation could not be checked safely.";
             // Only network and timeout failures offer retry. Other data failures show the message
             // without it.
-            ShowError(message, exception.Kind is CydaNoDataFailureKind.NetworkUnavailable or CydaNoDataFailureKind.Timeout);
+            ShowError(message, exception.Kind is CydaNoDataFailureKind.Network or CydaNoDataFailureKind.Timeout);
         }
         finally
         {
@@ -206,7 +206,7 @@ public sealed class WaitingViewModel : ObservableObject
                     string message = result.State?.Status switch
                     {
                         RegistrationStatus.Expired => "This registration has expired. Please start again.",
-                        RegistrationStatus.Failed => "Payment was not confirmed. Retry when you are ready.",
+                        RegistrationStatus.PaymentFailed => "Payment was not confirmed. Retry when you are ready.",
                         _ => "Registration could not be completed. Please retry.",
                     };
                     ShowError(message);
@@ -251,11 +251,11 @@ public sealed class WaitingViewModel : ObservableObject
         {
             string message = exception.Kind switch
             {
-                CydaNoDataFailureKind.NetworkUnavailable => "Check your internet connection. Retry will continue the current request.",
+                CydaNoDataFailureKind.Network => "Check your internet connection. Retry will continue the current request.",
                 CydaNoDataFailureKind.Timeout => "The server took too long to respond. Retry will continue safely.",
                 _ => "The server confirmation could not be verified safely.",
             };
-            ShowError(message, exception.Kind is CydaNoDataFailureKind.NetworkUnavailable or CydaNoDataFailureKind.Timeout);
+            ShowError(message, exception.Kind is CydaNoDataFailureKind.Network or CydaNoDataFailureKind.Timeout);
         }
         catch
         {
@@ -291,10 +291,10 @@ public sealed class WaitingViewModel : ObservableObject
         }
         catch (CydaNoDataException exception)
         {
-            string message = exception.Kind == CydaNoDataFailureKind.NetworkUnavailable
+            string message = exception.Kind == CydaNoDataFailureKind.Network
                 ? "Check your internet connection and try again."
                 : "Confirmation could not be checked safely.";
-            ShowError(message, exception.Kind is CydaNoDataFailureKind.NetworkUnavailable or CydaNoDataFailureKind.Timeout);
+            ShowError(message, exception.Kind is CydaNoDataFailureKind.Network or CydaNoDataFailureKind.Timeout);
         }
         finally
         {
@@ -328,10 +328,10 @@ public sealed class WaitingViewModel : ObservableObject
         }
         catch (CydaNoDataException exception)
         {
-            string message = exception.Kind == CydaNoDataFailureKind.NetworkUnavailable
+            string message = exception.Kind == CydaNoDataFailureKind.Network
                 ? "The email could not be resent. Check your connection and retry."
                 : "The email could not be resent safely.";
-            ShowError(message, exception.Kind is CydaNoDataFailureKind.NetworkUnavailable or CydaNoDataFailureKind.Timeout);
+            ShowError(message, exception.Kind is CydaNoDataFailureKind.Network or CydaNoDataFailureKind.Timeout);
         }
         finally
         {
@@ -357,10 +357,10 @@ public sealed class WaitingViewModel : ObservableObject
         // These statuses mean the challenge is still live, so no error is shown. Only a check the
         // user asked for updates the message.
         if (!outcome.DeadlineReached && outcome.Status is
-            CydaNo.Core.Authentication.AuthenticationStatus.Created
-            or CydaNo.Core.Authentication.AuthenticationStatus.Sent
-            or CydaNo.Core.Authentication.AuthenticationStatus.Delivered
-            or CydaNo.Core.Authentication.AuthenticationStatus.Verified)
+            CydaNo.Core.Authentication.AuthenticationStatus.Pending
+            or CydaNo.Core.Authentication.AuthenticationStatus.Processing
+            or CydaNo.Core.Authentication.AuthenticationStatus.Provisioning
+            or CydaNo.Core.Authentication.AuthenticationStatus.Confirmed)
         {
             if (showPending)
             {
@@ -433,10 +433,10 @@ public sealed class WaitingViewModel : ObservableObject
     {
         Message = state.Status switch
         {
-            RegistrationStatus.Payment => "Secure checkout is ready. Complete it in your system browser.",
-            RegistrationStatus.Pending => "Waiting for payment confirmation…",
-            RegistrationStatus.Paid => "Payment confirmed. Preparing your account…",
-            RegistrationStatus.Ready => "Your registration is being reviewed. No further action is needed.",
+            RegistrationStatus.CheckoutCreated => "Secure checkout is ready. Complete it in your system browser.",
+            RegistrationStatus.PaymentPending => "Waiting for payment confirmation…",
+            RegistrationStatus.Provisioning => "Payment confirmed. Preparing your account…",
+            RegistrationStatus.ManualReview => "Your registration is being reviewed. No further action is needed.",
             RegistrationStatus.Unknown => "The server is processing a newer registration state safely.",
             _ => Message,
         };
@@ -447,10 +447,10 @@ public sealed class WaitingViewModel : ObservableObject
     {
         Message = status switch
         {
-            CydaNo.Core.Authentication.AuthenticationStatus.Created => "Waiting for secure email confirmation…",
-            CydaNo.Core.Authentication.AuthenticationStatus.Sent
-                or CydaNo.Core.Authentication.AuthenticationStatus.Delivered
-                or CydaNo.Core.Authentication.AuthenticationStatus.Verified => "Confirming your session…",
+            CydaNo.Core.Authentication.AuthenticationStatus.Pending => "Waiting for secure email confirmation…",
+            CydaNo.Core.Authentication.AuthenticationStatus.Processing
+                or CydaNo.Core.Authentication.AuthenticationStatus.Provisioning
+                or CydaNo.Core.Authentication.AuthenticationStatus.Confirmed => "Confirming your session…",
             CydaNo.Core.Authentication.AuthenticationStatus.Unknown => "The server is processing a newer authentication state safely.",
             _ => Message,
         };

@@ -21,8 +21,8 @@ public sealed partial class WaitingPage : Page
     protected override void OnNavigatedTo(NavigationEventArgs e)
     {
         base.OnNavigatedTo(e);
-        // Any parameter that is not a WaitingMode, including none, falls back to Login.
-        var mode = e.Parameter is WaitingMode value ? value : WaitingMode.Login;
+        // Any parameter that is not a WaitingMode, including none, falls back to Authentication.
+        var mode = e.Parameter is WaitingMode value ? value : WaitingMode.Authentication;
         var app = (App)Application.Current;
         _viewModel = new WaitingViewModel(
             mode,

@@ -168,10 +168,10 @@ namespace CydaNo.App.Views
                         var registrationStart = await app.Services.RegistrationCoordinator.BeginAsync(
                             email,
                             cancellationToken);
-                        // Only a StartCheckout decision leaves the registration flow for product
+                        // Only a NewRegistration decision leaves the registration flow for product
                         // selection. Every other decision drops registration and continues as
                         // sign-in.
-                        if (registrationStart.Decision == RegistrationEntryDecision.StartCheckout)
+                        if (registrationStart.Decision == RegistrationEntryDecision.NewRegistration)
                         {
                             Frame?.Navigate(typeof(ProductSelectionPage));
                             return;
