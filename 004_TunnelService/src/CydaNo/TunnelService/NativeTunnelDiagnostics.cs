@@ -108,7 +108,7 @@ internal sealed class NativeTunnelDiagnostics
             const char Separator = '\t';
             // Written without an instance, so elapsed time and generation are 0; a nonzero return
             // code is attributed to the native engine exit.
-            string[] fields = [DateTimeOffset.UtcNow.ToString("O"), "0", NativeTunnelStage.NativeReturned.ToString(), code.ToString(), "0", "0", "0", code == 0 ? TunnelStopOrigin.None.ToString() : TunnelStopOrigin.NativeEngineExit.ToString(), "0"];
+            string[] fields = [DateTimeOffset.UtcNow.ToString("O"), "0", NativeTunnelStage.NativeReturned.ToString(), code.ToString(), "0", "0", "0", code == 0 ? TunnelStopOrigin.None.ToString() : TunnelStopOrigin.ChildExit.ToString(), "0"];
             File.AppendAllText(JournalPath, string.Join(Separator, fields) + Environment.NewLine, new UTF8Encoding(false));
         }
         catch (IOException) { }

@@ -60,6 +60,13 @@ internal enum OriginNameKind
 [UnmanagedFunctionPointer(CallingConvention.Winapi)]
 internal delegate void ServiceMain(uint argumentCount, nint arguments);
 
+/// <summary>
+/// The native HandlerEx control callback: control code, event type and data, and the context
+/// given at registration; returns a Win32 error code (0 when handled).
+/// </summary>
+[UnmanagedFunctionPointer(CallingConvention.Winapi)]
+internal delegate uint HandlerEx(uint control, uint eventType, nint eventData, nint context);
+
 internal interface IServiceControlApi
 {
     /// <summary>
