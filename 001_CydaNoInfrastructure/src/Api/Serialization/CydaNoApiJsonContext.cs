@@ -18,7 +18,8 @@ namespace CydaNo.Infrastructure.Api.Serialization;
 /// </summary>
 [JsonSourceGenerationOptions(
     GenerationMode = JsonSourceGenerationMode.Metadata,
-    PropertyNameCaseInsensitive = false)]
+    PropertyNameCaseInsensitive = false,
+    RespectNullableAnnotations = true)]
 [JsonSerializable(typeof(ProductCatalogResponseDto))]
 [JsonSerializable(typeof(LocationCatalogResponseDto))]
 [JsonSerializable(typeof(RegistrationCheckRequestDto))]
@@ -34,6 +35,7 @@ namespace CydaNo.Infrastructure.Api.Serialization;
 [JsonSerializable(typeof(TokenResponseDto))]
 [JsonSerializable(typeof(CurrentSessionResponseDto))]
 [JsonSerializable(typeof(JsonDocument))]
+[JsonSerializable(typeof(AccountResponseDto))]
 [JsonSerializable(typeof(ActivityResponseDto))]
 [JsonSerializable(typeof(AccountPortalLinkResponseDto))]
 [JsonSerializable(typeof(MobileVpnLiveResponseDto))]
