@@ -50,8 +50,12 @@ public sealed class TunnelBrokerStub : IAsyncDisposable
             while (true)
             {
                 await pipe.WaitForConnectionAsync(_stop.Token).ConfigureAwait(false);
+                // The next instance exists before this one is served and closed: off Windows the
+                // last instance to close also closes the listening socket, resetting clients that
+                // are already queued on it.
+                var next = CreatePipe();
                 connections.Add(ServeAsync(pipe));
-                pipe = CreatePipe();
+                pipe = next;
             }
         }
         catch (OperationCanceledException)
