@@ -7,7 +7,7 @@ namespace CydaNo.Stubs.Api;
 
 public sealed class CydaNoApiStubServer : IAsyncDisposable
 {
-    /// <summary>An account that exists from the start (plan standard, yearly).</summary>
+    /// <summary>An account that exists from the start, with no paid plan.</summary>
     public const string SeededEmail = StubBackend.SeededEmail;
     private readonly WebApplication _app;
     private readonly StubBackend _backend;

@@ -23,7 +23,7 @@ internal sealed class StubBackend
 
     public StubBackend()
     {
-        _accounts[SeededEmail] = new Account(SeededEmail) { Product = StubCatalog.FindProduct("standard_yearly") };
+        _accounts[SeededEmail] = new Account(SeededEmail);
     }
 
     public TimeSpan AccessTokenLifetime { get; set; } = TimeSpan.FromMinutes(15);
