@@ -322,12 +322,7 @@ internal sealed class StubBackend
         });
     }
 
-    private static IResult? Usable(string code) => StubCatalog.FindLocation(code) switch
-    {
-        null => Results.NotFound(),
-        { Available: false } => Results.Conflict(),
-        _ => null,
-    };
+    private static IResult? Usable(string code) => StubCatalog.FindLocation(code) is { Available: true } ? null : Results.NotFound();
 
     private IResult State(Registration r, bool reused) => Results.Json(new
     {

@@ -100,7 +100,7 @@ public sealed class CydaNoApiClientTests
 
         Assert.False((await client.GetVpnLiveStatusAsync(token, "fr-par")).Connected);
         var unavailable = await Assert.ThrowsAsync<CydaNoDataException>(() => client.EnsureVpnProfileAsync(token, "gb-lon"));
-        Assert.Equal(409, unavailable.HttpStatusCode);
+        Assert.Equal(404, unavailable.HttpStatusCode);
         await client.EnsureVpnProfileAsync(token, "fr-par");
         var first = await client.DownloadVpnConfigurationAsync(token, "fr-par");
         var second = await client.DownloadVpnConfigurationAsync(token, "fr-par");
