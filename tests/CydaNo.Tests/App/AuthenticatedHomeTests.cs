@@ -23,7 +23,7 @@ public sealed class AuthenticatedHomeTests
 
         Assert.Equal(["fr-par", "it-mil", "us-nyc", "gb-lon"], home.Locations.Select(l => l.Code));
         Assert.Null(home.SelectedLocation);
-        Assert.Equal((CydaNoApiStubServer.SeededEmail, "Standard"), (home.Account?.Email, home.Account?.PlanLabel));
+        Assert.Equal((CydaNoApiStubServer.SeededEmail, 1), (home.Account?.Email, home.Account?.DevicesUsed));
         Assert.Equal("Signed in", Assert.Single(home.Activity).Title);
         Assert.Null(home.LocationsError ?? home.AccountError ?? home.ActivityError);
 
