@@ -10,7 +10,7 @@ namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Common
         /// The module initializer runs before any other code in this assembly, so the runtime is
         /// prepared before any of its types are used.
         /// </summary>
-        [System.Runtime.CompilerServices.ModuleInitializer]
+        [global::System.Runtime.CompilerServices.ModuleInitializer]
         internal static void InitializeWindowsAppSDK()
         {
             Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS.AutoInitialize.AccessWindowsAppSDK();
