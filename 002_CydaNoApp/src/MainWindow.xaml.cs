@@ -9,7 +9,8 @@ namespace CydaNo.App;
 
 /// <summary>
 /// The one window: a frame that starts on the welcome page, and a tray icon that follows the VPN
-/// state. The window never reads App.Services, so the offline proof path builds it the same way.
+/// state. Only the online path reads App.Services, to open a saved session; the offline proof path
+/// shows the welcome page alone.
 /// </summary>
 public sealed partial class MainWindow : Window
 {
@@ -33,11 +34,13 @@ public sealed partial class MainWindow : Window
     {
         InitializeComponent();
         AppWindow.SetIcon(_iconPath);
+        Closed += (_, _) => _trayIcon?.Dispose();
+        RootFrame.Navigate(typeof(WelcomePage));
 
-        // The tray only serves the VPN, which the offline proof path does not have.
+        // The tray (for the VPN) and the saved session belong to the online path only.
         if (!isProofOffline)
         {
-            _trayIcon = new TrayIconWithContextMenu("CydaNo")
+            _trayIcon = new TrayIconWithContextMenu
             {
                 Icon = GetTrayIcon(TrayConnectionState.Off),
                 ToolTip = ToolTipFor(TrayConnectionState.Off, null),
@@ -53,10 +56,23 @@ public sealed partial class MainWindow : Window
                 },
             };
             _trayIcon.Create();
+            _ = OpenSavedSessionAsync();
         }
+    }
 
-        Closed += (_, _) => _trayIcon?.Dispose();
-        RootFrame.Navigate(typeof(WelcomePage));
+    /// <summary>
+    /// A session saved on this device opens the signed-in home, whose load restores the session
+    /// (or signs out) and the wanted protection.
+    /// </summary>
+    private async Task OpenSavedSessionAsync()
+    {
+        AppServices? services = ((App)Application.Current).Services;
+        if (services is not null
+            && await services.SessionStore.ReadAsync() is not null
+            && RootFrame.Content is WelcomePage)
+        {
+            RootFrame.Navigate(typeof(AuthenticatedHomePage));
+        }
     }
 
     /// <summary>
@@ -65,6 +81,12 @@ public sealed partial class MainWindow : Window
     /// </summary>
     internal void UpdateVpnState(VpnConnectionSnapshot snapshot)
     {
+        if (_trayIcon is null)
+        {
+            // Without a tray icon a hidden window could not be brought back.
+            return;
+        }
+
         TrayConnectionState state = snapshot.State switch
         {
             VpnConnectionState.Disconnected => TrayConnectionState.Off,
@@ -72,11 +94,6 @@ public sealed partial class MainWindow : Window
             VpnConnectionState.Error => TrayConnectionState.Error,
             _ => TrayConnectionState.Connecting,
         };
-        if (_trayIcon is null)
-        {
-            // Without a tray icon a hidden window could not be brought back.
-            return;
-        }
 
         _trayIcon.UpdateIcon(GetTrayIcon(state));
         _trayIcon.UpdateToolTip(ToolTipFor(state, snapshot.LocationName));
