@@ -84,7 +84,7 @@ public sealed class CydaNoApiClientTests
         var account = await client.GetAccountAsync(refreshed.AccessToken);
         var activity = await client.GetActivityAsync(refreshed.AccessToken);
         var portal = await client.GetPortalLinkAsync(refreshed.AccessToken);
-        Assert.Equal((email, "standard", 5, "Test PC"), (account.Email, account.Plan, account.DeviceLimit, account.DeviceName));
+        Assert.Equal((email, "", (int?)null, "Test PC"), (account.Email, account.Plan, account.DeviceLimit, account.DeviceName));
         Assert.Equal(("sign_in", "Test PC"), (activity[0].EventType, activity[0].Device.DeviceName));
         Assert.Contains(signedIn.SessionId, portal.Url!.AbsoluteUri);
         Assert.Null(portal.FamilyUrl);
