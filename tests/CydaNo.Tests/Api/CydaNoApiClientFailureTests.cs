@@ -52,11 +52,13 @@ public sealed class CydaNoApiClientFailureTests
     public async Task SpentBudgetIsATimeoutButCallerCancellationStaysCancellation()
     {
         var timeouts = new CydaNoApiTimeouts(TimeSpan.FromMilliseconds(50), TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
-        var client = Client(async (_, token) => { await Task.Delay(Timeout.Infinite, token); return new HttpResponseMessage(); }, timeouts);
+        Func<HttpRequestMessage, CancellationToken, Task<HttpResponseMessage>> hang = async (_, token) => { await Task.Delay(Timeout.Infinite, token); return new HttpResponseMessage(); };
         using var cancelled = new CancellationTokenSource(TimeSpan.FromMilliseconds(50));
 
-        var failure = await Assert.ThrowsAsync<CydaNoDataException>(() => client.GetLocationsAsync());
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.GetProductsAsync(cancelled.Token));
+        var failure = await Assert.ThrowsAsync<CydaNoDataException>(() => Client(hang, timeouts).GetLocationsAsync());
+        // The caller's token fires well inside the budget, so only its cancellation can end the call.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(
+            () => Client(hang, timeouts with { DefaultRequest = TimeSpan.FromSeconds(10) }).GetProductsAsync(cancelled.Token));
 
         Assert.Equal(CydaNoDataFailureKind.Timeout, failure.Kind);
         Assert.Throws<ArgumentOutOfRangeException>(() => new CydaNoApiClient(new HttpClient(), timeouts with { AuthenticationPoll = TimeSpan.FromSeconds(21) }));
