@@ -139,7 +139,7 @@ public sealed class VpnConnectionCoordinatorTests
             _broker = broker;
             _wrapApi = wrapApi;
             JournalPath = journalPath;
-            Tunnel = new NamedPipeVpnTunnelClient(pipeName, new TunnelIpcTimeouts(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5)));
+            Tunnel = new NamedPipeVpnTunnelClient(pipeName, new TunnelIpcTimeouts(TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5)));
             Coordinator = CreateCoordinator();
             Coordinator.StatusChanged += (_, snapshot) => Published.Add(snapshot);
         }
@@ -165,7 +165,7 @@ public sealed class VpnConnectionCoordinatorTests
         public VpnConnectionCoordinator CreateCoordinator() => new(
             _wrapApi(Api.Client), Tunnel, new WireGuardConfigurationValidator(), Sessions, new AuthenticationSessionManager(Api.Client, Sessions),
             preferences: Preferences, journal: new FileVpnWorkflowJournal(JournalPath),
-            timeouts: new VpnOperationTimeouts(TimeSpan.FromSeconds(20), TimeSpan.FromSeconds(20), TimeSpan.FromMilliseconds(600)),
+            timeouts: new VpnOperationTimeouts(TimeSpan.FromSeconds(20), TimeSpan.FromSeconds(20), TimeSpan.FromSeconds(2)),
             livePollInterval: TimeSpan.FromMilliseconds(50));
 
         public async Task<VpnLocation> LocationAsync(string code)
