@@ -66,6 +66,24 @@ public sealed class BooleanToAvailabilityBrushConverter : IValueConverter
     }
 }
 
+/// <summary>
+/// A boxed true gives Visible and anything else Collapsed; Invert swaps the two.
+/// </summary>
+public sealed class BooleanToVisibilityConverter : IValueConverter
+{
+    public bool Invert { get; set; }
+
+    public object Convert(object? value, Type targetType, object? parameter, string language)
+    {
+        return (value is true) != Invert ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    public object ConvertBack(object? value, Type targetType, object? parameter, string language)
+    {
+        throw new NotSupportedException();
+    }
+}
+
 public sealed class BillingPeriodDisplayConverter : IValueConverter
 {
     public object Convert(object? value, Type targetType, object? parameter, string language)

@@ -18,6 +18,7 @@ namespace CydaNo.App.ViewModels;
 public sealed class WaitingViewModel : ObservableObject
 {
     private readonly CancellationTokenSource _lifetimeCancellation = new();
+    private readonly SynchronizationContext? _uiContext = SynchronizationContext.Current;
     private readonly RegistrationCoordinator _registration;
     private readonly AuthenticationCoordinator _authentication;
     private readonly Action _authenticated;
@@ -431,7 +432,7 @@ public sealed class WaitingViewModel : ObservableObject
 
     private Task UpdateRegistrationAsync(RegistrationState state)
     {
-        Message = state.Status switch
+        return OnUiContext(() => Message = state.Status switch
         {
             RegistrationStatus.CheckoutCreated => "Secure checkout is ready. Complete it in your system browser.",
             RegistrationStatus.PaymentPending => "Waiting for payment confirmation…",
@@ -439,13 +440,12 @@ public sealed class WaitingViewModel : ObservableObject
             RegistrationStatus.ManualReview => "Your registration is being reviewed. No further action is needed.",
             RegistrationStatus.Unknown => "The server is processing a newer registration state safely.",
             _ => Message,
-        };
-        return Task.CompletedTask;
+        });
     }
 
     private Task UpdateAuthenticationAsync(CydaNo.Core.Authentication.AuthenticationStatus status, string? _)
     {
-        Message = status switch
+        return OnUiContext(() => Message = status switch
         {
             CydaNo.Core.Authentication.AuthenticationStatus.Pending => "Waiting for secure email confirmation…",
             CydaNo.Core.Authentication.AuthenticationStatus.Processing
@@ -453,7 +453,25 @@ public sealed class WaitingViewModel : ObservableObject
                 or CydaNo.Core.Authentication.AuthenticationStatus.Confirmed => "Confirming your session…",
             CydaNo.Core.Authentication.AuthenticationStatus.Unknown => "The server is processing a newer authentication state safely.",
             _ => Message,
-        };
+        });
+    }
+
+    /// <summary>
+    /// The coordinators call back from pool threads, and bindings take changes only on the thread
+    /// this view model was built on, so updates run there (inline when already there or when there
+    /// is none).
+    /// </summary>
+    private Task OnUiContext(Action update)
+    {
+        if (_uiContext is null || _uiContext == SynchronizationContext.Current)
+        {
+            update();
+        }
+        else
+        {
+            _uiContext.Post(_ => update(), null);
+        }
+
         return Task.CompletedTask;
     }
 

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using CydaNo.App.Models;
 using CydaNo.App.ViewModels;
 using CydaNo.Core.Abstractions;
@@ -139,6 +140,51 @@ public sealed class SignedOutFlowTests
         await resend.WaitAsync(Bound);
         await authenticated.Task.WaitAsync(Bound);
         Assert.Equal(CydaNoApiStubServer.SeededEmail, app.Store.Session?.AccountEmail);
+    }
+
+    [Fact]
+    public async Task SignInStatusUpdatesReachTheWaitingPageOnItsOwnThread()
+    {
+        await using var app = await AppHarness.StartAsync();
+        UiThread ui = new();
+        ConcurrentQueue<(int Thread, string? Message)> changes = [];
+        TaskCompletionSource authenticated = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        app.Authentication.Prepare(CydaNoApiStubServer.SeededEmail);
+        ui.Post(_ =>
+        {
+            WaitingViewModel waiting = new(WaitingMode.Authentication, app.Registration, app.Authentication, authenticated.SetResult, () => { }, () => { });
+            waiting.PropertyChanged += (_, _) => changes.Enqueue((Environment.CurrentManagedThreadId, waiting.Message));
+            waiting.Start();
+        }, null);
+
+        await app.Clock.ParkedAsync();
+        Assert.True(app.Api.Server.ApproveChallenge(CydaNoApiStubServer.SeededEmail));
+        app.Clock.Resume();
+        await authenticated.Task.WaitAsync(Bound);
+
+        Assert.Contains(changes, change => change.Message == "Waiting for secure email confirmation…");
+        Assert.All(changes, change => Assert.Equal(ui.ThreadId, change.Thread));
+    }
+
+    /// <summary>A UI thread as WinUI gives one: a single thread that runs the callbacks posted to it in turn.</summary>
+    private sealed class UiThread : SynchronizationContext
+    {
+        private readonly BlockingCollection<(SendOrPostCallback Callback, object? State)> _queue = [];
+        private readonly Thread _thread;
+
+        public UiThread()
+        {
+            _thread = new Thread(() =>
+            {
+                SetSynchronizationContext(this);
+                foreach (var (callback, state) in _queue.GetConsumingEnumerable()) callback(state);
+            }) { IsBackground = true };
+            _thread.Start();
+        }
+
+        public int ThreadId => _thread.ManagedThreadId;
+
+        public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
     }
 
     private sealed class EmptyCatalog : ILocationCatalogService
