@@ -39,6 +39,8 @@ public sealed class CydaNoApiStubServer : IAsyncDisposable
             ApplicationName = typeof(CydaNoApiStubServer).Assembly.GetName().Name,
         });
         if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls("http://127.0.0.1:0");
+        // The slim builder leaves this out; with it an https address uses the development certificate.
+        builder.WebHost.UseKestrelHttpsConfiguration();
         builder.Logging.ClearProviders();
         builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower);
         WebApplication app = builder.Build();
@@ -70,7 +72,8 @@ public sealed class CydaNoApiStubServer : IAsyncDisposable
         app.MapPost("/v1/registrations/prepare", (PrepareBody body) => b.Locked(() => b.Prepare(body)));
         app.MapPost("/v1/registrations/checkout", (CheckoutBody body) => b.Locked(() => b.Checkout(body)));
         app.MapGet("/v1/registrations/{id}", (string id) => b.Locked(() => b.Status(id)));
-        app.MapPost("/v1/auth/email/start", (StartBody body) => b.Locked(() => b.Start(body)));
+        app.MapPost("/v1/auth/email/start", (StartBody body, HttpContext http) => b.Locked(() => b.Start(body, $"{http.Request.Scheme}://{http.Request.Host}/")));
+        app.MapGet("/v1/auth/email/confirm/{token}", (string token) => b.Locked(() => b.Confirm(token)));
         app.MapPost("/v1/auth/email/poll", (PollBody body) => b.Locked(() => b.Poll(body)));
         app.MapPost("/v1/auth/refresh", (RefreshBody body) => b.Locked(() => b.Refresh(body)));
         app.MapGet("/v1/auth/session", (HttpContext http) => b.Authorized(http, b.CurrentSession));

@@ -1,7 +1,8 @@
 // Stand-in for the CydaNo backend (not the real service), started by hand:
-//   dotnet run --project stubs/CydaNoApiStub -- --urls http://127.0.0.1:5080
-// Billing answers unpaid and sign-in emails are never approved here: only a test's own call
-// (MarkPaid, ApproveChallenge) completes a registration or a sign-in.
+//   dotnet run --project stubs/CydaNoApiStub -- --urls https://127.0.0.1:5443
+// Billing answers unpaid: only a test's own MarkPaid completes a registration, and an account
+// without a paid plan is refused VPN service. Each sign-in email is a console line; opening its
+// link confirms that sign-in.
 using CydaNo.Stubs.Api;
 
 await using CydaNoApiStubServer server = await CydaNoApiStubServer.StartAsync(args);

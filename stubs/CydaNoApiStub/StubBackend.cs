@@ -1,6 +1,7 @@
 // Stand-in for the CydaNo backend (not the real service): its in-memory state and rules. Every
 // answer is computed from the requests received so far; nothing is canned. Accounts exist for the
-// seeded email and for every email that completed a paid registration or an approved sign-in.
+// seeded email and for every email whose registration a test marked paid; signing in creates none,
+// and billing answers unpaid, so only those paid registrations get VPN service.
 using System.Security.Cryptography;
 using Org.BouncyCastle.Crypto.Parameters;
 
@@ -103,11 +104,16 @@ internal sealed class StubBackend
         }
     }
 
-    public IResult Start(StartBody body)
+    /// <summary>
+    /// The email is "sent" as one console line whose link carries a secret of its own, never the
+    /// poll token the client gets.
+    /// </summary>
+    public IResult Start(StartBody body, string baseAddress)
     {
         if (Normalize(body.Email) is not { } email || string.IsNullOrWhiteSpace(body.DeviceId)) return Results.BadRequest();
-        Challenge challenge = new("ch_" + Hex(8), Token(), email, body.DeviceId, body.DeviceName, body.Platform, Now + ChallengeLifetime);
+        Challenge challenge = new("ch_" + Hex(8), Token(), Token(), email, body.DeviceId, body.DeviceName, body.Platform, Now + ChallengeLifetime);
         _challenges[challenge.Id] = challenge;
+        Console.WriteLine($"Sign-in email to {email}: open {baseAddress}v1/auth/email/confirm/{challenge.LinkToken} to confirm.");
         return Results.Json(new
         {
             Ok = true,
@@ -131,6 +137,15 @@ internal sealed class StubBackend
         }
     }
 
+    /// <summary>The link in a sign-in email opened in a browser.</summary>
+    public IResult Confirm(string linkToken)
+    {
+        Challenge? challenge = _challenges.Values.FirstOrDefault(c => c.LinkToken == linkToken && c.ExpiresAt > Now);
+        if (challenge is null) return Results.NotFound();
+        challenge.Approved = true;
+        return Results.Text("Sign-in confirmed. Return to CydaNo.");
+    }
+
     public IResult Poll(PollBody body)
     {
         if (body.ChallengeId is null || !_challenges.TryGetValue(body.ChallengeId, out Challenge? challenge) || challenge.PollToken != body.PollToken)
@@ -139,6 +154,12 @@ internal sealed class StubBackend
         {
             _challenges.Remove(challenge.Id);
             return Results.Json(new { Status = "expired", Message = "The confirmation link has expired." });
+        }
+
+        if (!_accounts.TryGetValue(challenge.Email, out Account? account))
+        {
+            _challenges.Remove(challenge.Id);
+            return Results.Json(new { Status = "rejected", Message = "No account uses this email." });
         }
 
         if (!challenge.Approved)
@@ -153,7 +174,6 @@ internal sealed class StubBackend
         }
 
         _challenges.Remove(challenge.Id);
-        Account account = AccountFor(challenge.Email);
         _sessions.RemoveAll(s => s.Email == account.Email && s.DeviceId == challenge.DeviceId);
         int otherDevices = _sessions.Where(s => s.Email == account.Email && s.RefreshExpiresAt > Now).Select(s => s.DeviceId).Distinct().Count();
         if (account.Product is { } product && otherDevices >= product.Plan.DeviceLimit)
@@ -246,7 +266,7 @@ internal sealed class StubBackend
 
     public IResult EnsureProfile(Session session, string code)
     {
-        if (Usable(code) is { } refused) return refused;
+        if (Usable(session, code) is { } refused) return refused;
         StubLocation location = StubCatalog.FindLocation(code)!;
         bool created = !_profiles.ContainsKey((session.DeviceId, code));
         if (created)
@@ -265,7 +285,7 @@ internal sealed class StubBackend
     /// </summary>
     public IResult Configuration(Session session, string code)
     {
-        if (Usable(code) is { } refused) return refused;
+        if (Usable(session, code) is { } refused) return refused;
         if (!_profiles.TryGetValue((session.DeviceId, code), out Profile? profile)) return Results.Conflict();
         StubLocation location = StubCatalog.FindLocation(code)!;
         (string privateKey, profile.ClientPublicKey) = KeyPair();
@@ -322,7 +342,10 @@ internal sealed class StubBackend
         });
     }
 
-    private static IResult? Usable(string code) => StubCatalog.FindLocation(code) is { Available: true } ? null : Results.NotFound();
+    /// <summary>An account without a paid plan is refused (403) before the location is looked at.</summary>
+    private IResult? Usable(Session session, string code)
+        => _accounts[session.Email].Product is null ? Results.StatusCode(StatusCodes.Status403Forbidden)
+            : StubCatalog.FindLocation(code) is { Available: true } ? null : Results.NotFound();
 
     private IResult State(Registration r, bool reused) => Results.Json(new
     {
@@ -403,7 +426,7 @@ internal sealed class StubBackend
             : "payment_pending";
     }
 
-    private sealed record Challenge(string Id, string PollToken, string Email, string DeviceId, string? DeviceName, string? Platform, DateTimeOffset ExpiresAt)
+    private sealed record Challenge(string Id, string PollToken, string LinkToken, string Email, string DeviceId, string? DeviceName, string? Platform, DateTimeOffset ExpiresAt)
     {
         public bool Approved { get; set; }
     }

@@ -1,4 +1,4 @@
-// Stand-in for the Windows tunnel service (broker): serves the tunnel pipe on Linux with the
+// Stand-in for the Windows tunnel service (broker): serves the tunnel pipe (Linux or Windows) with the
 // service's own request handling and a stand-in WireGuard device.
 // Usage: dotnet run --project stubs/TunnelBrokerStub [pipe name]   (default CydaNo.Tunnel.v1)
 using CydaNo.Infrastructure.Vpn;

@@ -1,7 +1,8 @@
-// Stand-in for the Windows tunnel service (broker) on Linux: accepts connections on the tunnel pipe
-// and hands each one to the service's own TunnelPipeServer.ServeAsync (framing, validation,
-// dispatch), which drives StubTunnelEngine in place of the WireGuard engine. No caller check: the
-// pipe ACL and client SID check are Windows-only.
+// Stand-in for the Windows tunnel service (broker), on Linux and for hand runs on Windows: accepts
+// connections on the tunnel pipe and hands each one to the service's own
+// TunnelPipeServer.ServeAsync (framing, validation, dispatch), which drives StubTunnelEngine in
+// place of the WireGuard engine. No caller check: the pipe ACL and client SID check belong to the
+// service's own accept loop.
 using System.IO.Pipes;
 using CydaNo.Infrastructure.Vpn;
 using CydaNo.TunnelService;
@@ -18,7 +19,7 @@ public sealed class TunnelBrokerStub : IAsyncDisposable
     private TunnelBrokerStub(string pipeName)
     {
         _pipeName = pipeName;
-        _server = new TunnelPipeServer("stub-client", new StubTunnelEngine(), pipeName, NullTunnelIpcDiagnosticJournal.Instance);
+        _server = new TunnelPipeServer(ClientIdentity(), new StubTunnelEngine(), pipeName, NullTunnelIpcDiagnosticJournal.Instance);
     }
 
     /// <summary>
@@ -37,6 +38,13 @@ public sealed class TunnelBrokerStub : IAsyncDisposable
         await _acceptLoop.ConfigureAwait(false);
         _stop.Dispose();
     }
+
+    /// <summary>
+    /// On Windows the server builds its pipe ACL from a SID, so it gets the current user's;
+    /// elsewhere nothing reads it.
+    /// </summary>
+    private static string ClientIdentity()
+        => OperatingSystem.IsWindows() ? System.Security.Principal.WindowsIdentity.GetCurrent().User!.Value : "stub-client";
 
     private NamedPipeServerStream CreatePipe() => new(
         _pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,

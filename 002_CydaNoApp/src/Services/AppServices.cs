@@ -17,7 +17,10 @@ public sealed class AppServices : IDisposable
 
     public AppServices()
     {
-        Uri baseAddress = CydaNoApiDefaults.ProductionBaseAddress;
+        // CYDANO_API_BASE_ADDRESS points the app at another backend, such as the stand-in in stubs/.
+        Uri baseAddress = Environment.GetEnvironmentVariable("CYDANO_API_BASE_ADDRESS") is { Length: > 0 } configured
+            ? new Uri(configured)
+            : CydaNoApiDefaults.ProductionBaseAddress;
         // Fails at startup rather than sending session credentials over a non-HTTPS base address.
         if (!string.Equals(baseAddress.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase))
         {

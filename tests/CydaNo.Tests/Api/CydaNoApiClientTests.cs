@@ -95,7 +95,7 @@ public sealed class CydaNoApiClientTests
     {
         var journal = new RecordingJournal();
         await using var api = await StubApi.StartAsync(journal);
-        var token = (await api.SignInAsync()).AccessToken;
+        var token = (await api.PaidSignInAsync()).AccessToken;
         var client = api.Client;
 
         Assert.False((await client.GetVpnLiveStatusAsync(token, "fr-par")).Connected);

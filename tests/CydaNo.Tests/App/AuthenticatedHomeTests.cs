@@ -49,7 +49,7 @@ public sealed class AuthenticatedHomeTests
     public async Task ProtectionTurnsOnAndOffRestoresAtLoadAndSignOutDisconnects()
     {
         await using var app = await AppHarness.StartAsync();
-        await app.SignInAsync();
+        await app.SignInAsync(paid: true);
         app.Preferences.LocationCode = "it-mil";
         var home = app.Home();
         List<VpnConnectionState> applied = [];

@@ -59,8 +59,10 @@ public sealed class AppHarness : IAsyncDisposable
 
     public static CydaNoApiClient Unreachable() => new(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:1/") });
 
-    public async Task SignInAsync()
-        => await Manager.SaveAuthenticatedAsync(await Api.SignInAsync(), CydaNoApiStubServer.SeededEmail);
+    /// <summary>Signs in with the seeded account, which has no plan, or with a paid one.</summary>
+    public async Task SignInAsync(bool paid = false)
+        => await Manager.SaveAuthenticatedAsync(paid ? await Api.PaidSignInAsync() : await Api.SignInAsync(),
+            paid ? StubApi.PaidEmail : CydaNoApiStubServer.SeededEmail);
 
     /// <summary>The login page's continue action; navigate gets "products" or "waiting".</summary>
     public LoginViewModel Login(LoginMode mode, Action<string> navigate) => new(mode, () => { }, async (email, cancellationToken) =>

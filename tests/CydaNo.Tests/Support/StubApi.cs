@@ -1,4 +1,5 @@
 using CydaNo.Core.Authentication;
+using CydaNo.Core.Registration;
 using CydaNo.Core.Vpn;
 using CydaNo.Infrastructure.Api;
 using CydaNo.Stubs.Api;
@@ -10,6 +11,9 @@ namespace CydaNo.Tests.Support;
 /// </summary>
 public sealed class StubApi : IAsyncDisposable
 {
+    /// <summary>The account a test registers and pays for itself (billing answers unpaid otherwise).</summary>
+    public const string PaidEmail = "paid@example.com";
+
     private StubApi(CydaNoApiStubServer server, HttpClient http, CydaNoApiClient client)
     {
         Server = server;
@@ -36,6 +40,15 @@ public sealed class StubApi : IAsyncDisposable
         Server.ApproveChallenge(email);
         AuthenticationPollResult result = await Client.PollAuthenticationAsync(new AuthenticationPollRequest(challenge.ChallengeId, challenge.PollToken));
         return result.Session ?? throw new InvalidOperationException($"Sign-in ended as {result.RawStatus}.");
+    }
+
+    /// <summary>Registers <see cref="PaidEmail"/>, pays its checkout and signs in with it.</summary>
+    public async Task<AuthenticatedSession> PaidSignInAsync()
+    {
+        RegistrationState prepared = await Client.PrepareRegistrationAsync(new RegistrationPrepareRequest(PaidEmail, "standard_monthly"));
+        await Client.CreateStripeCheckoutAsync(new StripeCheckoutRequest(prepared.RegistrationId, "device-1", "Test PC", "windows", "1.0.0"));
+        if (!Server.MarkPaid(prepared.RegistrationId)) throw new InvalidOperationException("The registration could not be paid.");
+        return await SignInAsync(PaidEmail);
     }
 
     public async ValueTask DisposeAsync()

@@ -128,6 +128,17 @@ public sealed class VpnConnectionCoordinatorTests
         Assert.Equal((TunnelState.Down, TunnelStopOrigin.StartupFailure, 2L), (tunnel.State, tunnel.StopOrigin, tunnel.OperationGeneration));
     }
 
+    [Fact]
+    public async Task An_account_without_a_paid_plan_is_refused_with_AccessDisabled()
+    {
+        await using var rig = await Rig.StartAsync(paid: false);
+
+        await rig.Coordinator.ConnectAsync(await rig.LocationAsync("fr-par"));
+
+        rig.AssertError(VpnConnectionFailureCode.AccessDisabled, recoverable: false);
+        Assert.Equal(0, (await rig.Tunnel.GetStatusAsync()).OperationGeneration);
+    }
+
     private sealed class Rig : IAsyncDisposable
     {
         private readonly Func<IVpnApiService, IVpnApiService> _wrapApi;
@@ -152,13 +163,14 @@ public sealed class VpnConnectionCoordinatorTests
         public List<VpnConnectionSnapshot> Published { get; } = [];
         public string JournalPath { get; }
 
-        public static async Task<Rig> StartAsync(Func<IVpnApiService, IVpnApiService>? wrapApi = null, bool broker = true)
+        public static async Task<Rig> StartAsync(Func<IVpnApiService, IVpnApiService>? wrapApi = null, bool broker = true, bool paid = true)
         {
             var pipeName = $"CydaNo.Test.{Guid.NewGuid():N}";
             var journalPath = Path.Combine(Path.GetTempPath(), $"{pipeName}.journal");
             var api = await StubApi.StartAsync(new FileVpnWorkflowJournal(journalPath));
             var rig = new Rig(api, broker ? TunnelBrokerStub.Start(pipeName) : null, pipeName, journalPath, wrapApi ?? (inner => inner));
-            await new AuthenticationSessionManager(api.Client, rig.Sessions).SaveAuthenticatedAsync(await api.SignInAsync(), CydaNo.Stubs.Api.CydaNoApiStubServer.SeededEmail);
+            await new AuthenticationSessionManager(api.Client, rig.Sessions).SaveAuthenticatedAsync(
+                paid ? await api.PaidSignInAsync() : await api.SignInAsync(), paid ? StubApi.PaidEmail : CydaNo.Stubs.Api.CydaNoApiStubServer.SeededEmail);
             return rig;
         }
 
