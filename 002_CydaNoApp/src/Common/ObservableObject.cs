@@ -8,6 +8,8 @@ namespace CydaNo.App.Common;
 /// </summary>
 public abstract class ObservableObject : INotifyPropertyChanged
 {
+    private readonly SynchronizationContext? _ownContext = SynchronizationContext.Current;
+
     public event PropertyChangedEventHandler? PropertyChanged;
 
     /// <summary>
@@ -28,5 +30,22 @@ public abstract class ObservableObject : INotifyPropertyChanged
     protected void OnPropertyChanged([CallerMemberName] string? propertyName = null)
     {
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    }
+
+    /// <summary>
+    /// Runs an update that arrives on another thread on the context that built this object (the UI
+    /// thread, whose bindings take changes only there); inline when already there or when there
+    /// was none.
+    /// </summary>
+    protected void OnOwnContext(Action update)
+    {
+        if (_ownContext is null || _ownContext == SynchronizationContext.Current)
+        {
+            update();
+        }
+        else
+        {
+            _ownContext.Post(_ => update(), null);
+        }
     }
 }

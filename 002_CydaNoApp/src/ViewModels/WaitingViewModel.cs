@@ -18,7 +18,6 @@ namespace CydaNo.App.ViewModels;
 public sealed class WaitingViewModel : ObservableObject
 {
     private readonly CancellationTokenSource _lifetimeCancellation = new();
-    private readonly SynchronizationContext? _uiContext = SynchronizationContext.Current;
     private readonly RegistrationCoordinator _registration;
     private readonly AuthenticationCoordinator _authentication;
     private readonly Action _authenticated;
@@ -432,7 +431,8 @@ public sealed class WaitingViewModel : ObservableObject
 
     private Task UpdateRegistrationAsync(RegistrationState state)
     {
-        return OnUiContext(() => Message = state.Status switch
+        // The coordinators call back from pool threads.
+        OnOwnContext(() => Message = state.Status switch
         {
             RegistrationStatus.CheckoutCreated => "Secure checkout is ready. Complete it in your system browser.",
             RegistrationStatus.PaymentPending => "Waiting for payment confirmation…",
@@ -441,11 +441,12 @@ public sealed class WaitingViewModel : ObservableObject
             RegistrationStatus.Unknown => "The server is processing a newer registration state safely.",
             _ => Message,
         });
+        return Task.CompletedTask;
     }
 
     private Task UpdateAuthenticationAsync(CydaNo.Core.Authentication.AuthenticationStatus status, string? _)
     {
-        return OnUiContext(() => Message = status switch
+        OnOwnContext(() => Message = status switch
         {
             CydaNo.Core.Authentication.AuthenticationStatus.Pending => "Waiting for secure email confirmation…",
             CydaNo.Core.Authentication.AuthenticationStatus.Processing
@@ -454,24 +455,6 @@ public sealed class WaitingViewModel : ObservableObject
             CydaNo.Core.Authentication.AuthenticationStatus.Unknown => "The server is processing a newer authentication state safely.",
             _ => Message,
         });
-    }
-
-    /// <summary>
-    /// The coordinators call back from pool threads, and bindings take changes only on the thread
-    /// this view model was built on, so updates run there (inline when already there or when there
-    /// is none).
-    /// </summary>
-    private Task OnUiContext(Action update)
-    {
-        if (_uiContext is null || _uiContext == SynchronizationContext.Current)
-        {
-            update();
-        }
-        else
-        {
-            _uiContext.Post(_ => update(), null);
-        }
-
         return Task.CompletedTask;
     }
 

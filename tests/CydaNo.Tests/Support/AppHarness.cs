@@ -10,7 +10,6 @@ using CydaNo.Core.Workflows;
 using CydaNo.Infrastructure.Api;
 using CydaNo.Infrastructure.Vpn;
 using CydaNo.Stubs;
-using CydaNo.Stubs.Api;
 
 namespace CydaNo.Tests.Support;
 
@@ -61,8 +60,10 @@ public sealed class AppHarness : IAsyncDisposable
 
     /// <summary>Signs in with the seeded account, which has no plan, or with a paid one.</summary>
     public async Task SignInAsync(bool paid = false)
-        => await Manager.SaveAuthenticatedAsync(paid ? await Api.PaidSignInAsync() : await Api.SignInAsync(),
-            paid ? StubApi.PaidEmail : CydaNoApiStubServer.SeededEmail);
+    {
+        AuthenticatedSession session = paid ? await Api.PaidSignInAsync() : await Api.SignInAsync();
+        await Manager.SaveAuthenticatedAsync(session, session.AccountEmail);
+    }
 
     /// <summary>The login page's continue action; navigate gets "products" or "waiting".</summary>
     public LoginViewModel Login(LoginMode mode, Action<string> navigate) => new(mode, () => { }, async (email, cancellationToken) =>

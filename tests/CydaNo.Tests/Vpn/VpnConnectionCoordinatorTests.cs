@@ -169,8 +169,8 @@ public sealed class VpnConnectionCoordinatorTests
             var journalPath = Path.Combine(Path.GetTempPath(), $"{pipeName}.journal");
             var api = await StubApi.StartAsync(new FileVpnWorkflowJournal(journalPath));
             var rig = new Rig(api, broker ? TunnelBrokerStub.Start(pipeName) : null, pipeName, journalPath, wrapApi ?? (inner => inner));
-            await new AuthenticationSessionManager(api.Client, rig.Sessions).SaveAuthenticatedAsync(
-                paid ? await api.PaidSignInAsync() : await api.SignInAsync(), paid ? StubApi.PaidEmail : CydaNo.Stubs.Api.CydaNoApiStubServer.SeededEmail);
+            var session = paid ? await api.PaidSignInAsync() : await api.SignInAsync();
+            await new AuthenticationSessionManager(api.Client, rig.Sessions).SaveAuthenticatedAsync(session, session.AccountEmail);
             return rig;
         }
 
