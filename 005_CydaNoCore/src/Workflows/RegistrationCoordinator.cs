@@ -109,8 +109,12 @@ public sealed class RegistrationCoordinator : IDisposable
                 }
             }
 
+            string? previousRegistrationId = _registration?.RegistrationId;
             _registration = await _registrationService.PrepareRegistrationAsync(new RegistrationPrepareRequest(email, productId), token).ConfigureAwait(false);
             ThrowIfStale(generation, token);
+            // Another registration (another plan, or the old one expired) brings its own checkout
+            // URL, which has not been opened yet.
+            if (_registration.RegistrationId != previousRegistrationId) _browserOpened = false;
             if (_registration.Status != RegistrationStatus.CheckoutCreated)
             {
                 // Set before the checkout POST so that a failed or cancelled call is not reposted.
@@ -129,7 +133,10 @@ public sealed class RegistrationCoordinator : IDisposable
         }
         finally
         {
-            _gate.Release();
+            // Dispose may have disposed the gate while this call was awaiting inside it; the call
+            // then ends with its cancellation rather than ObjectDisposedException.
+            try { _gate.Release(); }
+            catch (ObjectDisposedException) { }
         }
     }
 
@@ -231,8 +238,8 @@ public sealed class RegistrationCoordinator : IDisposable
         // Only absolute https URLs are opened. A null URL is skipped rather than rejected.
         if (!state.CheckoutUrl.IsAbsoluteUri || state.CheckoutUrl.Scheme != Uri.UriSchemeHttps)
             throw new InvalidDataException("The checkout URL is invalid.");
-        // Marked before launching, so a failed or cancelled launch is not retried within the same
-        // flow.
+        // Marked before launching, so a failed or cancelled launch is not retried for the same
+        // registration.
         _browserOpened = true;
         await _browser.OpenAsync(state.CheckoutUrl, cancellationToken).ConfigureAwait(false);
     }

@@ -64,6 +64,10 @@ public sealed class SignedOutFlowTests
         Assert.Equal(registrationId, app.Registration.CurrentRegistration!.RegistrationId);
         Uri checkout = Assert.Single(app.Browser.Opened);
         Assert.Equal(Uri.UriSchemeHttps, checkout.Scheme);
+        products.SelectedProduct = products.Products.Single(p => p.PlanType == "standard");
+        await products.ContinueCommand.ExecuteAsync();
+        Assert.NotEqual(registrationId, registrationId = app.Registration.CurrentRegistration!.RegistrationId);
+        Assert.Equal([checkout, app.Registration.CurrentRegistration.CheckoutUrl!], app.Browser.Opened);
 
         TaskCompletionSource authenticated = new();
         WaitingViewModel waiting = new(WaitingMode.Registration, app.Registration, app.Authentication, authenticated.SetResult, () => { }, () => { });
