@@ -355,9 +355,11 @@ public sealed class WaitingViewModel : ObservableObject
         }
 
         // These statuses mean the challenge is still live, so no error is shown. Only a check the
-        // user asked for updates the message.
+        // user asked for updates the message. Unknown is a newer server status that is still
+        // processing, as the progress text says.
         if (!outcome.DeadlineReached && outcome.Status is
-            CydaNo.Core.Authentication.AuthenticationStatus.Pending
+            CydaNo.Core.Authentication.AuthenticationStatus.Unknown
+            or CydaNo.Core.Authentication.AuthenticationStatus.Pending
             or CydaNo.Core.Authentication.AuthenticationStatus.Processing
             or CydaNo.Core.Authentication.AuthenticationStatus.Provisioning
             or CydaNo.Core.Authentication.AuthenticationStatus.Confirmed)
