@@ -53,8 +53,11 @@ internal sealed class NativeTunnelDiagnostics
             // stage does not erase an earlier failure; a stale generation gets no carry-over.
             if (errorCode == 0 && _snapshot.Generation == generation) errorCode = _snapshot.ErrorCode;
             if (serviceSpecific == 0 && _snapshot.Generation == generation) serviceSpecific = _snapshot.ServiceSpecificErrorCode;
-            _snapshot = new NativeTunnelSnapshot(stage, errorCode, serviceSpecific, checkPoint, waitHint, origin, generation);
-            Write(_snapshot, _journalPath);
+            var value = new NativeTunnelSnapshot(stage, errorCode, serviceSpecific, checkPoint, waitHint, origin, generation);
+            // A late stage of an older generation is journalled but leaves the newer snapshot, so
+            // the generation never moves back and Begin never reissues a number.
+            if (generation >= _snapshot.Generation) _snapshot = value;
+            Write(value, _journalPath);
         }
     }
 
