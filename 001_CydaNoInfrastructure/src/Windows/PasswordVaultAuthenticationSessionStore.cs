@@ -161,5 +161,16 @@ public sealed class PasswordVaultAuthenticationSessionStore : IAuthenticationSes
         }
     }
 
-    private void RemoveStrict(string resource) => _vault.Remove(_vault.Retrieve(resource, UserName));
+    /// <summary>
+    /// A missing entry (the pointer named one removed outside the app, or malformed text) has
+    /// nothing to remove; only a failing removal throws.
+    /// </summary>
+    private void RemoveStrict(string resource)
+    {
+        foreach (var credential in _vault.RetrieveAll().Where(
+                     item => item.Resource == resource && item.UserName == UserName))
+        {
+            _vault.Remove(credential);
+        }
+    }
 }

@@ -34,8 +34,8 @@ public sealed class WindowsSystemBrowserService : IExternalBrowserService
             UseShellExecute = true,
         });
         cancellationToken.ThrowIfCancellationRequested();
-        // A null process is normal when the shell hands the URL to an existing browser, yet it is
-        // reported as not opened.
-        return process is not null;
+        // A null process is normal when the shell hands the URL to an existing browser; a launch
+        // that fails throws instead.
+        return true;
     }
 }
