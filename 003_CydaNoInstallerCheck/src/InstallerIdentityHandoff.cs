@@ -138,7 +138,10 @@ internal static class InstallerIdentityHandoff
             if (!owner.Equals(sid)) throw new UnauthorizedAccessException();
             success = true;
             WriteStage(directory, "HandoffValidated", 0, null, owner);
-            if (persistJournal) PersistSanitizedJournal(directory);
+            // The journal is diagnostic only: failing to write it does not fail a valid handoff.
+            if (persistJournal)
+                try { PersistSanitizedJournal(directory); }
+                catch { }
             return sid.Value;
         }
         catch (Exception exception)
@@ -160,7 +163,9 @@ internal static class InstallerIdentityHandoff
                 try
                 {
                     DeleteAttempt(directory, owner);
-                    if (persistJournal) PersistFinalStage("HandoffDeleted", 0, null);
+                    if (persistJournal)
+                        try { PersistFinalStage("HandoffDeleted", 0, null); }
+                        catch { }
                 }
                 catch (Exception exception)
                 {
@@ -170,7 +175,9 @@ internal static class InstallerIdentityHandoff
                     // wins.
                     if (success)
                     {
-                        if (persistJournal) PersistFinalStage("HandoffDeleted", exception.HResult, exception);
+                        if (persistJournal)
+                            try { PersistFinalStage("HandoffDeleted", exception.HResult, exception); }
+                            catch { }
                         throw new HandoffException(IdentityHandoffExit.HandoffDeleteFailed, exception);
                     }
                 }
@@ -422,9 +429,7 @@ internal static class InstallerIdentityHandoff
         // Status files over 4096 bytes are not copied. Each line is then capped at 512 characters
         // by ParseSafeStage.
         if (!File.Exists(status) || new FileInfo(status).Length > 4096) return;
-        string journalDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "CydaNo", "Installer");
-        Directory.CreateDirectory(journalDirectory);
-        string journal = Path.Combine(journalDirectory, "identity-handoff.jsonl");
+        string journal = SecureMachineJournal();
         foreach (var line in File.ReadLines(status, Utf8NoBom))
         {
             // A line that fails parsing throws and stops the copy. Lines before it have already
@@ -436,10 +441,27 @@ internal static class InstallerIdentityHandoff
 
     private static void PersistFinalStage(string stage, int result, Exception? exception)
     {
-        string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "CydaNo", "Installer");
-        Directory.CreateDirectory(directory);
+        string journal = SecureMachineJournal();
         var line = JsonSerializer.Serialize(new SafeStage(DateTime.UtcNow, stage, result, exception?.HResult ?? 0, exception?.GetType().Name)) + Environment.NewLine;
-        File.AppendAllText(Path.Combine(directory, "identity-handoff.jsonl"), line, Utf8NoBom);
+        File.AppendAllText(journal, line, Utf8NoBom);
+    }
+
+    /// <summary>
+    /// The machine-wide journal folders are created, or reused only when they are no reparse
+    /// points and carry the protected Administrators and LocalSystem ACL, so a folder a standard
+    /// user pre-created, and any link planted in it, is refused instead of written through.
+    /// </summary>
+    private static string SecureMachineJournal()
+    {
+        string commonRoot = Path.GetFullPath(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
+        string directory = Path.Combine(commonRoot, "CydaNo", "Installer");
+        var administrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+        RejectReparseChain(commonRoot, directory);
+        CreateSecuredDirectory(Path.Combine(commonRoot, "CydaNo"), administrators);
+        CreateSecuredDirectory(directory, administrators);
+        string journal = Path.Combine(directory, "identity-handoff.jsonl");
+        if (File.Exists(journal)) ValidateNotReparse(File.GetAttributes(journal));
+        return journal;
     }
 
     private static SafeStage ParseSafeStage(string line)
