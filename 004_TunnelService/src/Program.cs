@@ -46,10 +46,10 @@ if (BrokerServiceCommandLine.IsServiceMode(args))
     return WindowsServiceHost.Run(async (ready, cancellationToken) => {
         // The registry key can be absent; a null key and an empty or whitespace ClientSid both end
         // startup with InvalidDataException before any pipe exists.
-        RegistryKey? route = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\CydaNo");
+        RegistryKey? settingsKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\CydaNo");
         try
         {
-            var clientIdentity = route?.GetValue("ClientSid") as string;
+            var clientIdentity = settingsKey?.GetValue("ClientSid") as string;
             if (string.IsNullOrWhiteSpace(clientIdentity))
             {
                 throw new InvalidDataException("Broker identity is unavailable.");
@@ -57,7 +57,7 @@ if (BrokerServiceCommandLine.IsServiceMode(args))
             journal.Write(BrokerStartupMarker.RegistryLoaded);
             var engine = new OfficialWireGuardEngine();
             journal.Write(BrokerStartupMarker.OfficialEngineSelected);
-            var server = new TunnelPipeServer(clientIdentity, engine, "CydaNo.Tunnel.v1", new BrokerIpcJournal(@"C:\ProgramData\CydaNo-Installer\broker-ipc-server.journal"));
+            var server = new TunnelPipeServer(clientIdentity, engine, CydaNo.Infrastructure.Vpn.TunnelIpcProtocol.PipeName, new BrokerIpcJournal(@"C:\ProgramData\CydaNo-Installer\broker-ipc-server.journal"));
             journal.Write(BrokerStartupMarker.PipeAclCreated);
             // Readiness is signalled to the service host only from inside the server's listening
             // callback, so the service is not reported running before the pipe accepts
@@ -70,7 +70,7 @@ if (BrokerServiceCommandLine.IsServiceMode(args))
         }
         finally
         {
-            route?.Dispose();
+            settingsKey?.Dispose();
         }
     }, journal);
 }

@@ -13,7 +13,7 @@ public sealed class NamedPipeVpnTunnelClient : IVpnTunnelClient
 
     public NamedPipeVpnTunnelClient()
         : this(
-            "CydaNo.Tunnel.v1",
+            TunnelIpcProtocol.PipeName,
             TunnelIpcTimeouts.Default,
             NullTunnelIpcDiagnosticJournal.Instance)
     {
@@ -82,7 +82,7 @@ public sealed class NamedPipeVpnTunnelClient : IVpnTunnelClient
         // Protocol version 1. The stop origin is sent only with StopTunnel, and a fresh request id
         // ties the response to this request.
         var frame = TunnelIpcProtocol.SerializeRequest(new TunnelIpcRequest(
-            1,
+            TunnelIpcProtocol.Version,
             requestId,
             command,
             locationCode,

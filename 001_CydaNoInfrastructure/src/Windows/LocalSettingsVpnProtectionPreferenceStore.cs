@@ -10,7 +10,7 @@ public sealed class LocalSettingsVpnProtectionPreferenceStore :
     IVpnProtectionPreferenceStore,
     IVpnLocationPreferenceStore
 {
-    private const string Key = "vpn.protection_desired.v1";
+    private const string ProtectionDesiredKey = "vpn.protection_desired.v1";
     private const string LocationKey = "vpn.location_code.v1";
 
     private readonly IWindowsLocalSettings _settings = WindowsLocalSettings.Create();
@@ -18,13 +18,13 @@ public sealed class LocalSettingsVpnProtectionPreferenceStore :
     public Task<bool> ReadDesiredAsync(CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        return Task.FromResult(_settings.ReadBoolean(Key));
+        return Task.FromResult(_settings.ReadBoolean(ProtectionDesiredKey));
     }
 
     public Task WriteDesiredAsync(bool desired, CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        _settings.WriteBoolean(Key, desired);
+        _settings.WriteBoolean(ProtectionDesiredKey, desired);
         return Task.CompletedTask;
     }
 
