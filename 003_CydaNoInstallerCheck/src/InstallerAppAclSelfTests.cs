@@ -50,15 +50,15 @@ internal static class InstallerAppAclSelfTests
         {
         }
 
-        var batchDirectory = new DirectorySecurity();
+        var lockedDownDirectory = new DirectorySecurity();
         // Protecting the rules with no inherited copies keeps anything from a parent folder out of
         // the rule list read below.
-        batchDirectory.SetAccessRuleProtection(true, false);
+        lockedDownDirectory.SetAccessRuleProtection(true, false);
         var administratorsSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-        batchDirectory.SetOwner(administratorsSid);
+        lockedDownDirectory.SetOwner(administratorsSid);
         foreach (var sid in new[] { new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), administratorsSid })
         {
-            batchDirectory.AddAccessRule(new FileSystemAccessRule(
+            lockedDownDirectory.AddAccessRule(new FileSystemAccessRule(
                 sid,
                 FileSystemRights.FullControl,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
@@ -66,13 +66,13 @@ internal static class InstallerAppAclSelfTests
                 AccessControlType.Allow));
         }
 
-        var rulesWithoutTrustee = batchDirectory.GetAccessRules(
+        var rules = lockedDownDirectory.GetAccessRules(
             includeExplicit: true,
             includeInherited: true,
             targetType: typeof(SecurityIdentifier)).Cast<FileSystemAccessRule>();
         // The directory is protected with no inherited rules and grants only SYSTEM and
         // Administrators, so any Users rule found means the locked-down setup leaks access;
         // returns 1 then, else 0.
-        return rulesWithoutTrustee.Any(rule => ((SecurityIdentifier)rule.IdentityReference).IsWellKnown(WellKnownSidType.BuiltinUsersSid)) ? 1 : 0;
+        return rules.Any(rule => ((SecurityIdentifier)rule.IdentityReference).IsWellKnown(WellKnownSidType.BuiltinUsersSid)) ? 1 : 0;
     }
 }

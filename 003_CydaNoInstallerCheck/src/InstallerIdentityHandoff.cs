@@ -42,7 +42,7 @@ internal static class InstallerIdentityHandoff
                 user = WindowsIdentity.GetCurrent().User ?? throw new UnauthorizedAccessException();
                 ValidateUserSid(user);
             }
-            catch (Exception) { return 17001; }
+            catch (Exception) { return (int)IdentityHandoffExit.IdentityResolutionFailed; }
             try
             {
                 string localRoot = Path.GetFullPath(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
@@ -66,7 +66,7 @@ internal static class InstallerIdentityHandoff
                 TryWriteFailure(directory, "DestinationValidated", exception, user);
                 TryPersistLocalFailure(directory, "DestinationValidated", exception, user);
                 TryDeleteAttempt(directory, user);
-                return 17002;
+                return (int)IdentityHandoffExit.DestinationValidationFailed;
             }
             try
             {
@@ -82,7 +82,7 @@ internal static class InstallerIdentityHandoff
                     stream.Write(bytes);
                     stream.Flush(flushToDisk: true);
                     WriteStage(directory, "SidFileWritten", 0, null, user);
-                    return 0;
+                    return (int)IdentityHandoffExit.Success;
                 }
             }
             catch (Exception exception)
@@ -90,10 +90,10 @@ internal static class InstallerIdentityHandoff
                 TryWriteFailure(directory, "SidFileWritten", exception, user);
                 TryPersistLocalFailure(directory, "SidFileWritten", exception, user);
                 TryDeleteAttempt(directory, user);
-                return 17003;
+                return (int)IdentityHandoffExit.SidHandoffWriteFailed;
             }
         }
-        catch { return 17002; }
+        catch { return (int)IdentityHandoffExit.DestinationValidationFailed; }
     }
 
     public static string Consume(string attemptId) => ConsumeCore(attemptId, persistJournal: true);
