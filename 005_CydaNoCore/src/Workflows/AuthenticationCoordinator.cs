@@ -184,8 +184,8 @@ public sealed class AuthenticationCoordinator : IDisposable
             ThrowIfStale(generation, token);
             if (result.Status == AuthenticationStatus.Authenticated)
             {
-                var response = result.Session ?? throw new InvalidDataException("The authenticated response has no session.");
-                await _sessionManager.SaveAuthenticatedAsync(response, email, token).ConfigureAwait(false);
+                var session = result.Session ?? throw new InvalidDataException("The authenticated response has no session.");
+                await _sessionManager.SaveAuthenticatedAsync(session, email, token).ConfigureAwait(false);
                 // Saving is confirmed by restoring; if the stored session does not come back
                 // authenticated it is removed and sign-in fails.
                 var restored = await _sessionManager.RestoreAsync(token).ConfigureAwait(false);

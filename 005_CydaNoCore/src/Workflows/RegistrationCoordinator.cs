@@ -25,7 +25,7 @@ public sealed class RegistrationCoordinator : IDisposable
     /// <summary>
     /// Creates a non-exclusive registration workflow with an injectable deterministic clock.
     /// </summary>
-    /// <param name="registrationService">Feature-010 registration service.</param>
+    /// <param name="registrationService">Registration service.</param>
     /// <param name="browser">Narrow intentional external browser capability.</param>
     /// <param name="device">Non-secret device identity supplied only to checkout.</param>
     /// <param name="clock">Monotonic/UTC timing source; tests supply a fake implementation.</param>
