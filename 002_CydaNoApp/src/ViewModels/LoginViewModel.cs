@@ -142,7 +142,7 @@ public sealed class LoginViewModel : ObservableObject
         }
         catch (CydaNoDataException exception)
         {
-            // Only Network, Timeout and MalformedResponse get specific wording. Every other
+            // Only Network, Timeout and InvalidResponse get specific wording. Every other
             // failure kind shares the generic "temporarily unavailable" text.
             StatusMessage = exception.Kind switch
             {
