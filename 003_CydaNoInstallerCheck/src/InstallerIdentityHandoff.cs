@@ -138,10 +138,7 @@ internal static class InstallerIdentityHandoff
             if (!owner.Equals(sid)) throw new UnauthorizedAccessException();
             success = true;
             WriteStage(directory, "HandoffValidated", 0, null, owner);
-            // The journal is diagnostic only: failing to write it does not fail a valid handoff.
-            if (persistJournal)
-                try { PersistSanitizedJournal(directory); }
-                catch { }
+            if (persistJournal) PersistSanitizedJournal(directory);
             return sid.Value;
         }
         catch (Exception exception)
@@ -150,8 +147,7 @@ internal static class InstallerIdentityHandoff
             // The status file is copied to the journal only while the attempt directory still has
             // the expected ACL.
             if (persistJournal && directory is not null && owner is not null && CanDeleteAttempt(directory, owner))
-                try { PersistSanitizedJournal(directory); }
-                catch { }
+                PersistSanitizedJournal(directory);
             throw new HandoffException(IdentityHandoffExit.ElevatedHandoffValidationFailed, exception);
         }
         finally
@@ -163,9 +159,7 @@ internal static class InstallerIdentityHandoff
                 try
                 {
                     DeleteAttempt(directory, owner);
-                    if (persistJournal)
-                        try { PersistFinalStage("HandoffDeleted", 0, null); }
-                        catch { }
+                    if (persistJournal) PersistFinalStage("HandoffDeleted", 0, null);
                 }
                 catch (Exception exception)
                 {
@@ -175,9 +169,7 @@ internal static class InstallerIdentityHandoff
                     // wins.
                     if (success)
                     {
-                        if (persistJournal)
-                            try { PersistFinalStage("HandoffDeleted", exception.HResult, exception); }
-                            catch { }
+                        if (persistJournal) PersistFinalStage("HandoffDeleted", exception.HResult, exception);
                         throw new HandoffException(IdentityHandoffExit.HandoffDeleteFailed, exception);
                     }
                 }
@@ -423,27 +415,38 @@ internal static class InstallerIdentityHandoff
         }
     }
 
+    /// <summary>
+    /// The machine journal is diagnostic only: failing to write it never fails a handoff.
+    /// </summary>
     private static void PersistSanitizedJournal(string attemptDirectory)
     {
-        string status = Path.Combine(attemptDirectory, StatusName);
-        // Status files over 4096 bytes are not copied. Each line is then capped at 512 characters
-        // by ParseSafeStage.
-        if (!File.Exists(status) || new FileInfo(status).Length > 4096) return;
-        string journal = SecureMachineJournal();
-        foreach (var line in File.ReadLines(status, Utf8NoBom))
+        try
         {
-            // A line that fails parsing throws and stops the copy. Lines before it have already
-            // been appended to the journal.
-            var value = ParseSafeStage(line);
-            File.AppendAllText(journal, JsonSerializer.Serialize(value) + Environment.NewLine, Utf8NoBom);
+            string status = Path.Combine(attemptDirectory, StatusName);
+            // Status files over 4096 bytes are not copied. Each line is then capped at 512
+            // characters by ParseSafeStage.
+            if (!File.Exists(status) || new FileInfo(status).Length > 4096) return;
+            string journal = SecureMachineJournal();
+            foreach (var line in File.ReadLines(status, Utf8NoBom))
+            {
+                // A line that fails parsing stops the copy. Lines before it have already been
+                // appended to the journal.
+                var value = ParseSafeStage(line);
+                File.AppendAllText(journal, JsonSerializer.Serialize(value) + Environment.NewLine, Utf8NoBom);
+            }
         }
+        catch { }
     }
 
     private static void PersistFinalStage(string stage, int result, Exception? exception)
     {
-        string journal = SecureMachineJournal();
-        var line = JsonSerializer.Serialize(new SafeStage(DateTime.UtcNow, stage, result, exception?.HResult ?? 0, exception?.GetType().Name)) + Environment.NewLine;
-        File.AppendAllText(journal, line, Utf8NoBom);
+        try
+        {
+            string journal = SecureMachineJournal();
+            var line = JsonSerializer.Serialize(new SafeStage(DateTime.UtcNow, stage, result, exception?.HResult ?? 0, exception?.GetType().Name)) + Environment.NewLine;
+            File.AppendAllText(journal, line, Utf8NoBom);
+        }
+        catch { }
     }
 
     /// <summary>
