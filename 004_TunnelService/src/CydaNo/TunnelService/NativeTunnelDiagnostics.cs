@@ -63,31 +63,40 @@ internal sealed class NativeTunnelDiagnostics
 
     private static void Write(NativeTunnelSnapshot value, string journalPath)
     {
+        string[] fields = [
+            DateTimeOffset.UtcNow.ToString("O"),
+            ElapsedMilliseconds(),
+            value.Stage.ToString(),
+            value.ErrorCode.ToString(),
+            value.ServiceSpecificErrorCode.ToString(),
+            value.CheckPoint.ToString(),
+            value.WaitHint.ToString(),
+            value.StopOrigin.ToString(),
+            value.Generation.ToString()];
+        // Tab-separated columns: time, elapsed milliseconds, stage, error, service-specific
+        // error, checkpoint, wait hint, origin, generation.
+        AppendRow(journalPath, fields);
+    }
+
+    /// <summary>
+    /// Appends one tab-separated row. Journalling is best-effort: a missing directory or an I/O or
+    /// access failure drops the row and never throws into tunnel code.
+    /// </summary>
+    internal static void AppendRow(string journalPath, string[] fields)
+    {
         try
         {
             var directory = Path.GetDirectoryName(journalPath);
-            // Journalling is best-effort: a missing directory or an I/O or access failure drops
-            // the row and never throws into tunnel code.
             if (directory is null || !Directory.Exists(directory)) return;
             const char Separator = '\t';
-            string[] fields = [
-                DateTimeOffset.UtcNow.ToString("O"),
-                ((long)Stopwatch.GetElapsedTime(ProcessStart).TotalMilliseconds).ToString(),
-                value.Stage.ToString(),
-                value.ErrorCode.ToString(),
-                value.ServiceSpecificErrorCode.ToString(),
-                value.CheckPoint.ToString(),
-                value.WaitHint.ToString(),
-                value.StopOrigin.ToString(),
-                value.Generation.ToString()];
-            // Tab-separated columns: time, elapsed milliseconds, stage, error, service-specific
-            // error, checkpoint, wait hint, origin, generation.
             var line = string.Join(Separator, fields) + Environment.NewLine;
             File.AppendAllText(journalPath, line, new UTF8Encoding(false));
         }
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
     }
+
+    internal static string ElapsedMilliseconds() => ((long)Stopwatch.GetElapsedTime(ProcessStart).TotalMilliseconds).ToString();
 
     /// <summary>
     /// Unwraps to the innermost exception; Win32Exception yields its native error, anything else
@@ -104,17 +113,9 @@ internal sealed class NativeTunnelDiagnostics
 
     public static void WriteNativeReturn(int code)
     {
-        try
-        {
-            var directory = Path.GetDirectoryName(JournalPath);
-            if (directory is null || !Directory.Exists(directory)) return;
-            const char Separator = '\t';
-            // Written without an instance, so elapsed time and generation are 0; a nonzero return
-            // code is attributed to the native engine exit.
-            string[] fields = [DateTimeOffset.UtcNow.ToString("O"), "0", NativeTunnelStage.NativeReturned.ToString(), code.ToString(), "0", "0", "0", code == 0 ? TunnelStopOrigin.None.ToString() : TunnelStopOrigin.ChildExit.ToString(), "0"];
-            File.AppendAllText(JournalPath, string.Join(Separator, fields) + Environment.NewLine, new UTF8Encoding(false));
-        }
-        catch (IOException) { }
-        catch (UnauthorizedAccessException) { }
+        // Written without an instance, so elapsed time and generation are 0; a nonzero return
+        // code is attributed to the native engine exit.
+        string[] fields = [DateTimeOffset.UtcNow.ToString("O"), "0", NativeTunnelStage.NativeReturned.ToString(), code.ToString(), "0", "0", "0", code == 0 ? TunnelStopOrigin.None.ToString() : TunnelStopOrigin.ChildExit.ToString(), "0"];
+        AppendRow(JournalPath, fields);
     }
 }
