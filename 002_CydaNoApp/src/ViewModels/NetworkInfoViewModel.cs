@@ -131,23 +131,7 @@ public sealed class NetworkInfoViewModel : ObservableObject
         }
         catch (CydaNoDataException exception)
         {
-            var message = exception.Kind switch
-            {
-                CydaNoDataFailureKind.Network =>
-                    "Check your internet connection and try again.",
-                CydaNoDataFailureKind.Timeout =>
-                    "The CydaNo network took too long to load. " +
-                    "Please try again.",
-                CydaNoDataFailureKind.Http when exception.HttpStatusCode == 401 =>
-                    "The CydaNo network is temporarily unavailable. " +
-                    "Please try again.",
-                CydaNoDataFailureKind.InvalidResponse =>
-                    "The CydaNo network could not be read safely. " +
-                    "Please try again.",
-                _ => "The CydaNo network could not be loaded. Please try again."
-            };
-
-            ShowError(message);
+            ShowError(DataFailureText.Describe(exception, "The CydaNo network"));
         }
         catch (Exception)
         {

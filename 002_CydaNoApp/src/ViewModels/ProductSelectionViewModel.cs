@@ -240,19 +240,7 @@ public sealed class ProductSelectionViewModel : ObservableObject
         }
         catch (CydaNoDataException exception)
         {
-            var message = exception.Kind switch
-            {
-                CydaNoDataFailureKind.Network =>
-                    "Check your internet connection and try again.",
-                CydaNoDataFailureKind.Timeout =>
-                    "The product catalog took too long to load. Please try again.",
-                CydaNoDataFailureKind.Http when exception.HttpStatusCode == 401 =>
-                    "The product catalog is temporarily unavailable. Please try again.",
-                CydaNoDataFailureKind.InvalidResponse =>
-                    "The product catalog could not be read safely. Please try again.",
-                _ => "The product catalog could not be loaded. Please try again."
-            };
-            ShowError(message);
+            ShowError(DataFailureText.Describe(exception, "The product catalog"));
         }
         catch
         {
