@@ -24,10 +24,6 @@ public sealed class CydaNoApiStubServer : IAsyncDisposable
     /// <summary>While true, live status never reports a session (the gateway never confirms).</summary>
     public bool HoldLiveStatus { get => _backend.HoldLiveStatus; set => _backend.HoldLiveStatus = value; }
 
-    public TimeSpan AccessTokenLifetime { get => _backend.AccessTokenLifetime; set => _backend.AccessTokenLifetime = value; }
-
-    public TimeSpan RefreshTokenLifetime { get => _backend.RefreshTokenLifetime; set => _backend.RefreshTokenLifetime = value; }
-
     /// <summary>
     /// Starts on http://127.0.0.1 with a free port, unless args name other addresses (--urls).
     /// </summary>

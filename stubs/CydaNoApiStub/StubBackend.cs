@@ -13,6 +13,8 @@ internal sealed class StubBackend
     private const string AuthStartPath = "/v1/auth/email/start";
     private static readonly TimeSpan RegistrationLifetime = TimeSpan.FromMinutes(30);
     private static readonly TimeSpan ChallengeLifetime = TimeSpan.FromMinutes(10);
+    private static readonly TimeSpan AccessTokenLifetime = TimeSpan.FromMinutes(15);
+    private static readonly TimeSpan RefreshTokenLifetime = TimeSpan.FromDays(30);
     private readonly object _gate = new();
     private readonly Dictionary<string, Account> _accounts = new();
     private readonly Dictionary<string, Registration> _registrations = new();
@@ -27,8 +29,6 @@ internal sealed class StubBackend
         _accounts[SeededEmail] = new Account(SeededEmail);
     }
 
-    public TimeSpan AccessTokenLifetime { get; set; } = TimeSpan.FromMinutes(15);
-    public TimeSpan RefreshTokenLifetime { get; set; } = TimeSpan.FromDays(30);
     public bool HoldLiveStatus { get; set; }
 
     private static DateTimeOffset Now => DateTimeOffset.UtcNow;
@@ -280,15 +280,15 @@ internal sealed class StubBackend
     }
 
     /// <summary>
-    /// Each download carries a fresh client key pair (the profile keeps only the public half) and
-    /// moves the device's session to that location.
+    /// Each download carries a fresh client private key and moves the device's session to that
+    /// location.
     /// </summary>
     public IResult Configuration(Session session, string code)
     {
         if (Usable(session, code) is { } refused) return refused;
         if (!_profiles.TryGetValue((session.DeviceId, code), out Profile? profile)) return Results.Conflict();
         StubLocation location = StubCatalog.FindLocation(code)!;
-        (string privateKey, profile.ClientPublicKey) = KeyPair();
+        string privateKey = KeyPair().PrivateKey;
         if (!_serverPublicKeys.TryGetValue(code, out string? serverPublicKey))
             _serverPublicKeys[code] = serverPublicKey = KeyPair().PublicKey;
         _tunnels[session.DeviceId] = (code, Now);
@@ -431,11 +431,7 @@ internal sealed class StubBackend
         public bool Approved { get; set; }
     }
 
-    private sealed class Profile(string address)
-    {
-        public string Address { get; } = address;
-        public string? ClientPublicKey { get; set; }
-    }
+    private sealed record Profile(string Address);
 }
 
 internal sealed class Session(string id, string email, string deviceId, string? deviceName, string? platform)

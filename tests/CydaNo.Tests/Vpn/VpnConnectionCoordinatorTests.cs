@@ -157,7 +157,7 @@ public sealed class VpnConnectionCoordinatorTests
 
         public StubApi Api { get; }
         public InMemorySessionStore Sessions { get; } = new();
-        public MemoryPreferences Preferences { get; } = new();
+        public Preferences Preferences { get; } = new();
         public NamedPipeVpnTunnelClient Tunnel { get; }
         public VpnConnectionCoordinator Coordinator { get; }
         public List<VpnConnectionSnapshot> Published { get; } = [];
@@ -197,28 +197,6 @@ public sealed class VpnConnectionCoordinatorTests
             if (_broker is not null) await _broker.DisposeAsync();
             await Api.DisposeAsync();
             File.Delete(JournalPath);
-        }
-    }
-
-    private sealed class MemoryPreferences : IVpnProtectionPreferenceStore, IVpnLocationPreferenceStore
-    {
-        public bool Desired { get; set; }
-        public string? LocationCode { get; private set; }
-
-        public Task<bool> ReadDesiredAsync(CancellationToken cancellationToken = default) => Task.FromResult(Desired);
-
-        public Task WriteDesiredAsync(bool desired, CancellationToken cancellationToken = default)
-        {
-            Desired = desired;
-            return Task.CompletedTask;
-        }
-
-        public Task<string?> ReadLocationCodeAsync(CancellationToken cancellationToken = default) => Task.FromResult(LocationCode);
-
-        public Task WriteLocationCodeAsync(string locationCode, CancellationToken cancellationToken = default)
-        {
-            LocationCode = locationCode;
-            return Task.CompletedTask;
         }
     }
 
